@@ -5,6 +5,8 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 // CommunityStudio.exe and StudioHost.exe started from an install folder laid out by the build, with the
@@ -183,6 +185,22 @@ public class UpdateRules : IDisposable
         Assert.Throws<Exception>(() => StudioHost.ExtractPackage(Package(StudioHost.Allowed.Concat(new[] { "Kern.ps1" })), Path.Combine(root, "b")));
         var incomplete = Assert.Throws<Exception>(() => StudioHost.ExtractPackage(Package(StudioHost.Allowed.Skip(1)), Path.Combine(root, "c")));
         Assert.Equal("Das Updatepaket ist unvollständig.", incomplete.Message);
+    }
+
+    [Fact]
+    public void UpdateWindowButtonChecksAgain()
+    {
+        string log = Path.Combine(root, "update-status.log");
+        Func<int> checks = () => File.Exists(log) ? File.ReadAllLines(log).Length : 0;
+        StudioHost.UpdateWindow window = null;
+        var ui = new Thread(() => Application.Run(window = new StudioHost.UpdateWindow(new string[0])));
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        Assert.True(Run.Until(() => checks() == 1, 60));
+        window.Invoke((Action)(() => window.Controls.OfType<Button>().Single().PerformClick()));
+        Assert.True(Run.Until(() => checks() == 2, 60));
+        window.Invoke((Action)window.Close);
+        Assert.True(ui.Join(10000));
     }
 
     [Fact]
