@@ -39,8 +39,9 @@ static class Host
             string cmd = Field(command, "cmd");
             if (cmd == "quit") break;
             if (cmd != "cookies" && cmd != "login" && cmd != "resolve") { Error("unknown cmd: " + cmd); continue; }
+            string slotName = Field(command, "slot");
             SlotForm form;
-            if (!slots.TryGetValue(Field(command, "slot"), out form)) { Error("unknown slot: " + Field(command, "slot")); continue; }
+            if (!slots.TryGetValue(slotName, out form)) { Error("unknown slot: " + slotName); continue; }
             // DoResolve 把 workId 原样放进 JSON 与正则，只收纯数字
             string workId = Field(command, "workId");
             if (cmd == "resolve" && !Regex.IsMatch(workId, "^[0-9]+$")) { Error("workId must be digits: " + workId); continue; }
