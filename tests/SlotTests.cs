@@ -42,6 +42,12 @@ public sealed class SlotProgram : IDisposable
         return (IDictionary<string, object>)new JavaScriptSerializer().DeserializeObject(line);
     }
 
+    public bool Silent(int seconds)
+    {
+        string line;
+        return !lines.TryTake(out line, TimeSpan.FromSeconds(seconds));
+    }
+
     public IDictionary<string, object> Ask(string command)
     {
         Send(command);
@@ -124,13 +130,19 @@ public class SlotEnds
 public class SlotHumanCheck
 {
     [Fact]
-    public void NoDetailRaisesTheCaptchaEvent()
+    public void NoDetailRaisesTheCaptchaEventAndWaitsForTheHuman()
     {
         using (var slot = new SlotProgram())
         {
+            // ESC in the login window ends no later human wait.
+            Assert.Equal("login-window", slot.Ask("{\"cmd\":\"login\",\"slot\":\"slot1\"}")["event"]);
+            Thread.Sleep(500);
+            Process.Start("xdotool", "key Escape").WaitForExit();
+            Assert.Equal(true, slot.Next()["loggedIn"]);
             var captcha = slot.Ask("{\"cmd\":\"resolve\",\"slot\":\"slot1\",\"workId\":\"999\"}");
             Assert.Equal("captcha", captcha["event"]);
             Assert.Equal("999", captcha["workId"]);
+            Assert.True(slot.Silent(3), "the human wait ended at once");
         }
     }
 }

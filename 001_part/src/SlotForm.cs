@@ -567,6 +567,7 @@ sealed class SlotForm : Form
         while (detailBody == null && DateTime.UtcNow < dl) await Task.Delay(300);
         if (detailBody != null) return detailBody;
         Host.Emit("{\"type\":\"event\",\"event\":\"captcha\",\"slot\":\"" + Host.Escape(slot) + "\",\"workId\":\"" + workId + "\"}");
+        abortWait = false;                        // 登录窗口里的 ✕/ESC 不算本条跳过
         Surface();
         core.Navigate("https://www.douyin.com/video/" + workId);
         dl = DateTime.UtcNow.AddSeconds(150);
