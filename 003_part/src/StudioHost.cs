@@ -70,7 +70,7 @@ public class StudioHost {
   try {
    Root=Path.GetFullPath(Arg(args,"--root",Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"..",".."))).TrimEnd('\\');
    if(Array.Exists(args,x=>x=="--update")) { Application.Run(new UpdateWindow(args)); return 0; }
-   if(Array.Exists(args,x=>x=="--self-test")) { VersionPath(BuildVersion); Console.WriteLine("OK: 3.0.3"); return 0; }
+   if(Array.Exists(args,x=>x=="--self-test")) { VersionPath(BuildVersion); Console.WriteLine("OK: "+BuildVersion); return 0; }
    bool owned=false; bool updated=false;
    using(Mutex mutex=new Mutex(false,LockName)) {
     // An abandoned mutex still hands over ownership, so a crashed earlier instance doesn't lock
