@@ -234,9 +234,8 @@ sealed class SlotForm : Form
                 Host.Emit("{\"type\":\"response\",\"ok\":false,\"stage\":\"detail\",\"error\":\"" + e + "\"}");
                 return;
             }
-            string noResp = "";
+            string noOriginalReason = "";
             string vidU = ExtractUri(detailBody);
-            bool hasOriginal = false;
             // The uri is restricted to letters, digits, "_" and "-" before it is put into the play
             // query; anything else skips the play attempts with reason "nouri".
             if (!string.IsNullOrEmpty(vidU) && Regex.IsMatch(vidU, "^[A-Za-z0-9_-]+$"))
@@ -245,7 +244,7 @@ sealed class SlotForm : Form
                 string playUrl = "https://www.douyin.com/aweme/v1/play/?" + qs;
                 // 奇数次走 HttpWebRequest 手动跟随 play 重定向链，偶数次走 WebView2 导航捕获
                 string cookieHeader = await BuildCookieHeaderAsync();
-                int tries = 0;
+                int noCaptureRounds = 0;
                 int lotteryHits = 0;
                 for (int attempt = 1; attempt <= 5; attempt++)
                 {
@@ -261,7 +260,7 @@ sealed class SlotForm : Form
                         string og = await Task.Run(() => TryHttpOriginal(playUrl, cookieHeader, out fatal));
                         // Only a 404/410 on the very first hop sets fatal; then no WebView2
                         // attempt is made and noOriginalReason becomes "play404".
-                        if (fatal) { noResp = "play404"; Host.Trace("play 端点确定性拒绝（HTTP 404），原始抽奖不可用，直接转码兜底"); break; }
+                        if (fatal) { noOriginalReason = "play404"; Host.Trace("play 端点确定性拒绝（HTTP 404），原始抽奖不可用，直接转码兜底"); break; }
                         originalUrl = og;
                     }
                     else
@@ -279,7 +278,7 @@ sealed class SlotForm : Form
                     // captured.
                     if (o != null && Regex.IsMatch(o, "tos-cn-v-"))       // 原始 bucket 命中
                     {
-                        Host.Trace("original bucket hit on attempt " + attempt + " (lottery=" + lotteryHits + ", noResp=" + tries + ", via=" + (viaHttp ? "http" : "webview") + ")");
+                        Host.Trace("original bucket hit on attempt " + attempt + " (lottery=" + lotteryHits + ", noResp=" + noCaptureRounds + ", via=" + (viaHttp ? "http" : "webview") + ")");
                         break;
                     }
                     if (o != null)                                       // 捕获到的是转码 bucket：按次数递增退避后重试
@@ -288,7 +287,7 @@ sealed class SlotForm : Form
                         // Backoff grows with the attempt number, e.g. attempt 1 waits 1200 ms,
                         // attempt 3 waits 3600 ms; the no-capture counter is reset because a
                         // capture did happen.
-                        tries = 0;
+                        noCaptureRounds = 0;
                         if (attempt >= 5) break;
                         int delay = 1200 * attempt;
                         Host.Trace("transcode bucket (attempt " + attempt + ", lottery " + lotteryHits + ", via " + (viaHttp ? "http" : "webview") + "), retry in " + delay + "ms");
@@ -296,10 +295,10 @@ sealed class SlotForm : Form
                     }
                     else
                     {
-                        tries++;
+                        noCaptureRounds++;
                         // Two no-capture rounds in a row stop early, e.g. HTTP then WebView2 both
                         // empty after attempts 1 and 2.
-                        if (tries >= 2 || attempt >= 5) break;
+                        if (noCaptureRounds >= 2 || attempt >= 5) break;
                         Host.Trace("no capture (attempt " + attempt + ", via " + (viaHttp ? "http" : "webview") + "), retrying");
                         await Task.Delay(1200);
                     }
@@ -307,14 +306,14 @@ sealed class SlotForm : Form
             }
             else
             {
-                noResp = "nouri";
+                noOriginalReason = "nouri";
                 Host.Trace("detail 无可用 uri，跳过原画抽奖");
             }
             // detailBody is inserted raw as JSON, and workId unescaped; both must already be valid
             // JSON fragments.
             Host.Emit("{\"type\":\"response\",\"ok\":true,\"slot\":\"" + Host.Escape(slot) + "\",\"workId\":\"" + workId + "\",\"detail\":" + detailBody + ",\"originalUrl\":"
                 + (originalUrl != null ? ("\"" + Host.Escape(originalUrl) + "\"") : "null")
-                + (noResp.Length > 0 ? (",\"noOriginalReason\":\"" + noResp + "\"") : "")
+                + (noOriginalReason.Length > 0 ? (",\"noOriginalReason\":\"" + noOriginalReason + "\"") : "")
                 + ",\"elapsedMs\":" + (long)(DateTime.UtcNow - resolveStarted).TotalMilliseconds + "}");
         }
         catch (Exception ex)
@@ -414,12 +413,12 @@ sealed class SlotForm : Form
             string cur = playUrl;
             for (int hop = 1; hop <= 8; hop++)
             {
-                Uri uhj = new Uri(cur);
+                Uri hopUri = new Uri(cur);
                 // After the first hop every redirect target must pass IsCdnHost; the first hop is
                 // the douyin.com play endpoint itself.
-                if (hop > 1 && !IsCdnHost(uhj.Host))
+                if (hop > 1 && !IsCdnHost(hopUri.Host))
                 {
-                    Host.Trace("http hop " + hop + ": 目标 host 不在媒体白名单: " + uhj.Host);
+                    Host.Trace("http hop " + hop + ": 目标 host 不在媒体白名单: " + hopUri.Host);
                     return null;                  // 重定向到白名单外宿主即中止
                 }
                 HttpWebResponse resp = null;
@@ -444,9 +443,9 @@ sealed class SlotForm : Form
                     if (code >= 300 && code < 400)
                     {
                         string loc = resp.Headers["Location"];
-                        if (string.IsNullOrEmpty(loc)) { Host.Trace("http hop " + hop + ": HTTP " + code + " " + uhj.Host + " 无 Location（终止）"); return null; }
+                        if (string.IsNullOrEmpty(loc)) { Host.Trace("http hop " + hop + ": HTTP " + code + " " + hopUri.Host + " 无 Location（终止）"); return null; }
                         Uri nu = new Uri(new Uri(cur), loc);
-                        Host.Trace("http hop " + hop + ": HTTP " + code + " " + uhj.Host + " -> " + nu.Host);
+                        Host.Trace("http hop " + hop + ": HTTP " + code + " " + hopUri.Host + " -> " + nu.Host);
                         cur = nu.ToString();
                         continue;
                     }
@@ -460,7 +459,7 @@ sealed class SlotForm : Form
                         string cl = resp.Headers["Content-Length"];
                         if (cl != null) Int64.TryParse(cl, out total);
                     }
-                    Host.Trace("http hop " + hop + ": HTTP " + code + " " + uhj.Host + " type=" + ct + " total=" + total);
+                    Host.Trace("http hop " + hop + ": HTTP " + code + " " + hopUri.Host + " type=" + ct + " total=" + total);
                     if (code == 200 || code == 206)
                     {
                         // A 200/206 returning HTML or JSON is an error or challenge page, not
@@ -474,7 +473,7 @@ sealed class SlotForm : Form
                 {
                     HttpWebResponse err = we.Response as HttpWebResponse;
                     int code = err != null ? (int)err.StatusCode : 0;
-                    Host.Trace("http hop " + hop + ": WebException " + we.Status + (code > 0 ? " HTTP " + code : "") + " " + uhj.Host);
+                    Host.Trace("http hop " + hop + ": WebException " + we.Status + (code > 0 ? " HTTP " + code : "") + " " + hopUri.Host);
                     // Later-hop 404/410 or any other failure just returns null and lets the caller
                     // retry.
                     if (hop == 1 && (code == 404 || code == 410)) fatalReject = true;   // 确定性拒绝，转码兜底
