@@ -7,6 +7,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
+// One at a time: the ESC that a test presses goes to whichever window has the focus.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 // Starts the built programs under Mono, the way their users start them.
 static class Run
 {
